@@ -103,6 +103,7 @@ namespace SolmeNex.Platform.Steam
             // Steam Achievements are only possible in the editor if steam_appid.txt file exists.
             // In standalone builds (especially in strict DRM scenarios), this file should be deleted before shipping.
             // Steamworks Tos: https://partner.steamgames.com/doc/sdk/uploading
+            EnsureAppIdFileExistsEditor();
             EnsureAppIdFileDeletedStandalone();
             
             try
@@ -177,6 +178,7 @@ namespace SolmeNex.Platform.Steam
               
             _user?.Dispose();
             _user = null;
+            launchParametersUpdatedCallback?.Dispose();
                 
             isInitialized = false;
 

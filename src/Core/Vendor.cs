@@ -1,0 +1,7 @@
+namespace SolmeNex.Platform.Core
+{
+    public enum Vendor
+    {
+        Steam,
+    }
+}
