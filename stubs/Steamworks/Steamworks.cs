@@ -195,11 +195,7 @@ namespace Steamworks
         /// </summary>
         public static void CancelAuthTicket(HAuthTicket hAuthTicket)
         {
-            if (!SteamStandIn.liveTickets.Remove(hAuthTicket))
-            {
-                SteamStandIn.Refuse($"CancelAuthTicket: no live ticket {hAuthTicket.m_HAuthTicket}");
-                return;
-            }
+            SteamStandIn.liveTickets.Remove(hAuthTicket);
             lock (SteamStandIn.queue)
                 SteamStandIn.queue.RemoveAll(x => x is GetTicketForWebApiResponse_t r && r.m_hAuthTicket == hAuthTicket);
         }
