@@ -308,14 +308,16 @@ namespace SolmeNex.Platform.Steam
         private void OnTicketForWebApiReceived(GetTicketForWebApiResponse_t resp)
         {
             logger.LogVerbose($"GetTicketForWebApiResponse_t: {resp.m_eResult}");
+            // A late response for a cancelled ticket is dropped, so it is neither cached nor ends a
+            // newer wait.
+            if (resp.m_hAuthTicket != sessionTicket) return;
             if (resp.m_eResult == EResult.k_EResultOK)
             {
                 // Hex-encodes the ticket bytes without separators, e.g. {0x1A, 0x2B} becomes
                 // "1A2B".
                 accessToken = BitConverter.ToString(resp.m_rgubTicket, 0, resp.m_rgubTicket.Length).Replace("-", "");
             }
-            // Completes the wait for both success and failure; the null check covers responses
-            // arriving after invalidation.
+            // Completes the wait for both success and failure.
             getTicketForWebApiTcs?.TrySetResult(resp.m_eResult == EResult.k_EResultOK);
             logger.LogSensitive($"Access token is {accessToken}");
         }

@@ -191,14 +191,9 @@ namespace Steamworks
         }
 
         /// <summary>
-        /// Ends the handle; a response still queued for it is not delivered.
+        /// Ends the handle; a response still queued for it is delivered late all the same.
         /// </summary>
-        public static void CancelAuthTicket(HAuthTicket hAuthTicket)
-        {
-            SteamStandIn.liveTickets.Remove(hAuthTicket);
-            lock (SteamStandIn.queue)
-                SteamStandIn.queue.RemoveAll(x => x is GetTicketForWebApiResponse_t r && r.m_hAuthTicket == hAuthTicket);
-        }
+        public static void CancelAuthTicket(HAuthTicket hAuthTicket) => SteamStandIn.liveTickets.Remove(hAuthTicket);
     }
 
     public static class SteamFriends

@@ -38,6 +38,19 @@ namespace SolmeNex.Platform.Steam.Tests
         }
 
         [Fact]
+        public async Task ATicketThatTimedOutIsNotUsedWhenItArrivesLate()
+        {
+            var user = (await CreateAsync()).user;
+
+            await Assert.ThrowsAsync<TimeoutException>(() => user.GetAccessTokenAsync());
+            Assert.Empty(SteamStandIn.webApiTickets);
+            platform.Tick(0);
+
+            var token = await TickUntil(user.GetAccessTokenAsync());
+            Assert.Equal(Convert.ToHexString(SteamStandIn.webApiTickets.Values.Single()), token);
+        }
+
+        [Fact]
         public async Task AchievementsUnlockFlushAndReport()
         {
             SteamStandIn.achievementDefinitions.Add("ACH_WIN");
