@@ -190,7 +190,7 @@ namespace SolmeNex.Platform.Steam
         {
             if (!isInitialized)
             {
-                throw new InvalidOperationException($"Platform is not initialized.");
+                throw new InvalidOperationException("Platform is not initialized.");
             }
             // Pumps all Steamworks callbacks; without it auth tickets and destination requests
             // never arrive.
